@@ -14,6 +14,8 @@ using Color = Android.Graphics.Color;
 using Point = Xamarin.Forms.Point;
 using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(RemoteController.ImageWithTouch), typeof(RemoteController.Droid.ImageWithTouchRenderer))]
+
 namespace RemoteController.Droid
 {
     public class ImageWithTouchRenderer : ViewRenderer<ImageWithTouch, View>, View.IOnTouchListener

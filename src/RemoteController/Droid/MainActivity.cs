@@ -14,8 +14,6 @@ using dorvoria.RemoteController;
 using dorvoria.Services;
 using dorvoria.Droid.Utils;
 
-using ZXing.Mobile;
-
 using System.Timers;
 
 namespace RemoteController.Droid

@@ -5,6 +5,8 @@ using Xamarin.Forms.Platform.Android;
 
 using Android.Views;
 
+[assembly: ExportRenderer(typeof(RemoteController.RemoteScreenWithTouch), typeof(RemoteController.Droid.RemoteScreenWithTouchRenderer))]
+
 namespace RemoteController.Droid
 {
     public class RemoteScreenWithTouchRenderer : PageRenderer

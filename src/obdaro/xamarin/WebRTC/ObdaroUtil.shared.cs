@@ -3,6 +3,8 @@ using NLog;
 using Xamarin.Forms.Platform.Android;
 using View = Xamarin.Forms.View;
 
+[assembly: Xamarin.Forms.Dependency(typeof(obdaro.xamarin.WebRTC.ObdaroUtil))]
+
 namespace obdaro.xamarin.WebRTC
 {
 	public class ObdaroUtil : IObdaroUtil

@@ -47,8 +47,8 @@ namespace obdaro.xamarin.shared
 			_logger.Info(() => string.Format("Receive a file from {0}->{1}, size={2}", sender, recipient, binaryData.Length));
 
 			var si = SessionTicket.Builder().Id("")
-						.Dir(SessionDirection.In)
-						.Type(SessionType.File)
+						.Dir(SessionDirection.INCOMING)
+						.Type(SessionType.FILE)
 						/* reverse*/
 						.Local(recipient)
 						.Remote(sender)

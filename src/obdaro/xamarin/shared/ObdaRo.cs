@@ -7,20 +7,15 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using obdaro.Protocol;
-using obdaro.xamarin.BarCode;
 using obdaro.xamarin.Messaging;
-using obdaro.xamarin.Util;
 using obdaro.xamarin.WebRTC;
 using NLog;
-using Plugin.FilePicker;
-using Plugin.FilePicker.Abstractions;
 using RemoteController.Droid;
 using Xamarin.Android.Conference.WebRTC.Opus;
 using Xamarin.Android.Conference.WebRTC.VP8;
 using Xamarin.Forms;
 using SessionType = obdaro.Protocol.SessionType;
 using Stopwatch = System.Diagnostics.Stopwatch;
-using ZXing.Mobile;
 
 namespace obdaro.xamarin.shared
 {
