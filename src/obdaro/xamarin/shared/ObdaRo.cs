@@ -273,7 +273,7 @@ namespace obdaro.xamarin.shared
             this.DataChannelInfo.OnReceive = new FM.SingleAction<FM.IceLink.WebRTC.DataChannelReceiveArgs>((e) =>
             {
                 // Received data is only logged here.
-                _logger.Info("{0} : {1}", this.Signalling.GetPeerName(e), e.Data);
+                _logger.Info("{0} : {1}", IceLinkUtil.GetPeerName(e), e.Data);
             });
 
             FM.IceLink.WebRTC.DataChannelStream dataStream = new FM.IceLink.WebRTC.DataChannelStream(this.DataChannelInfo);
@@ -296,6 +296,11 @@ namespace obdaro.xamarin.shared
             {
                 this.LogLinkDown(e, this.SessionId);
             };
+
+            this.Signalling.Attach(this.Conference, this.SessionId, () =>
+            {
+                _logger.Info(()=> SId(this.SessionId) + " data channel attachment completed.");
+            }, callback);
         }
 
         /// <summary>
