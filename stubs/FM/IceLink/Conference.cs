@@ -272,13 +272,15 @@ namespace FM.IceLink
         /// </summary>
         internal void SendSCTP(SendSCTPArgs args)
         {
+            // The bytes are taken at send time, as a network send would; the sender may reuse its array.
+            var message = new SCTPMessage((byte[])args.Message.Payload.Clone());
             Post(() =>
             {
                 var ownStreams = Conference.Streams.Where(s => s.IsSctp).ToList();
                 var peerStreams = Peer.Conference.Streams.Where(s => s.IsSctp).ToList();
                 var target = peerStreams[Math.Min(Math.Max(0, ownStreams.IndexOf(args.Stream)), peerStreams.Count - 1)];
-                target.RaiseLinkReceiveSCTP(new StreamLinkReceiveSCTPArgs(Peer) { ChannelIndex = args.ChannelIndex, Message = args.Message });
-                Peer.Conference.RaiseLinkReceiveSCTP(new LinkReceiveSCTPArgs(Peer) { ChannelIndex = args.ChannelIndex, Message = args.Message });
+                target.RaiseLinkReceiveSCTP(new StreamLinkReceiveSCTPArgs(Peer) { ChannelIndex = args.ChannelIndex, Message = message });
+                Peer.Conference.RaiseLinkReceiveSCTP(new LinkReceiveSCTPArgs(Peer) { ChannelIndex = args.ChannelIndex, Message = message });
             }, failure =>
             {
                 if (failure == null)

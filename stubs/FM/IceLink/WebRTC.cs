@@ -97,6 +97,8 @@ namespace FM.IceLink.WebRTC
         static bool SendReliable(Conference conference, ReliableDataChannel channel, string peerId, ReliableDataType dataType, string dataString, byte[] dataBytes)
         {
             var links = conference.GetLinks().Where(l => peerId == null || l.PeerId == peerId).ToArray();
+            // The bytes are taken at send time, as a network send would; the sender may reuse its array.
+            dataBytes = (byte[])dataBytes?.Clone();
             foreach (var link in links)
             {
                 link.Post(() =>
