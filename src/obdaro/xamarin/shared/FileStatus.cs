@@ -63,7 +63,7 @@ namespace obdaro.xamarin.shared
 
 			foreach (var field in fields)
 			{
-				var keyValuePair = field.Split(' ');
+				var keyValuePair = field.Split(new[] { ' ' }, 2);
 				var key = keyValuePair[0];
 				var value = keyValuePair[1];
 

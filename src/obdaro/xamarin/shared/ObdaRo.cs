@@ -971,13 +971,13 @@ namespace obdaro.xamarin.shared
 
                     Buffer.BlockCopy(payload, start, chunk, 0, len);
 
+                    // The flag is cleared before the send call, and OnComplete sets it back to
+                    // true. The outer loop spins until that happens.
+                    lastSendingCompleted = false;
                     SendSCTP(sendingLogName, si, conference, sendingStream, channelIndex, $"chunk{++chunkCount}", chunk, null, () =>
                     {
                         lastSendingCompleted = true;
                     }, null, duringSendingCallback);
-                    // The flag is cleared here after the send call, and OnComplete sets it back to
-                    // true. The outer loop spins until that happens.
-                    lastSendingCompleted = false;
 
                     start += len;
 
