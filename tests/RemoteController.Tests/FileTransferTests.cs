@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading.Tasks;
 using FM.WebSync;
 using obdaro.Protocol;
 using obdaro.xamarin.shared;
@@ -56,18 +55,17 @@ namespace RemoteController.Tests
         {
             var sender = SignIn(mUrl, "alice");
             var receiver = SignIn(mUrl, "bob");
-            var saved = new TaskCompletionSource<string>();
-            var completed = new TaskCompletionSource<bool>();
+            string saved = null;
+            var completed = false;
             var errors = new List<string>();
             var progress = new List<(int, int)>();
 
-            Start(kind, receiver, Ticket(SessionDirection.INCOMING, "bob", "alice", "copy.bin"), null, errors.Add, progress, path => saved.TrySetResult(path));
-            Start(kind, sender, Ticket(SessionDirection.OUTGOING, "alice", "bob", mPath), () => completed.TrySetResult(true), errors.Add, new List<(int, int)>(), null);
+            Start(kind, receiver, Ticket(SessionDirection.INCOMING, "bob", "alice", "copy.bin"), null, errors.Add, progress, path => saved = path);
+            Start(kind, sender, Ticket(SessionDirection.OUTGOING, "alice", "bob", mPath), () => completed = true, errors.Add, new List<(int, int)>(), null);
 
-            Assert.True(saved.Task.Wait(20000), "file not received");
-            Assert.Equal(mBytes, File.ReadAllBytes(saved.Task.Result));
-            Assert.Equal(".bin", Path.GetExtension(saved.Task.Result));
-            Assert.True(completed.Task.Wait(20000), "sender not completed");
+            WaitUntil(() => saved != null && completed);
+            Assert.Equal(mBytes, File.ReadAllBytes(saved));
+            Assert.Equal(".bin", Path.GetExtension(saved));
             Assert.Empty(errors);
             if (kind.StartsWith("Reliable"))
             {
