@@ -238,7 +238,7 @@ namespace FM.WebSync
                 var friends = mUsers.Where(u => u.Key != username).Select(u =>
                 {
                     var friend = (JObject)u.Value.DeepClone();
-                    friend["IsOnline"] = mClients.Any(c => UserName(c) == u.Key);
+                    friend["IsOnline"] = IsOnline(u.Key);
                     return friend;
                 });
                 var chats = mChats.Values.Where(c => c["Participants"].Values<string>().Contains(username));
