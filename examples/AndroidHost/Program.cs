@@ -32,7 +32,8 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
         case "down":
         case "move":
         case "up":
-            var xy = words[1].Split(' ').Select(w => float.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+            var xy = (words.Length > 1 ? words[1] : string.Empty).Split(' ').Select(w => float.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : float.NaN).ToArray();
+            if (xy.Length < 2 || xy.Any(float.IsNaN)) goto default;
             var action = words[0] == "down" ? MotionEventActions.Down : words[0] == "move" ? MotionEventActions.Move : MotionEventActions.Up;
             DeviceHost.Touch(activity, action, xy[0], xy[1]);
             break;
