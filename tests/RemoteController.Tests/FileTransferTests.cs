@@ -105,19 +105,20 @@ namespace RemoteController.Tests
             var report = FileStatus.ParseString(new FileStatus(true, false, 120, "Error: File size mismatch.").ToString());
             Assert.Equal((false, true, false, 120, "Error: File size mismatch."),
                 (report.FileTransferInitiation, report.AllBytesReceived, report.ChecksumValidated, report.ReceivedBytes, report.Error));
+            Assert.Equal("disk full; 0 bytes written", FileStatus.ParseString(new FileStatus(true, false, 120, "disk full; 0 bytes written").ToString()).Error);
         }
 
         [Fact]
-        public void ReliableFile_RefusesBytesPastTheAdvertisedSize_AndReportsAChecksumFailure()
+        public void ReliableFile_ReportsAChecksumFailure_ThenBytesPastTheAdvertisedSizeAsAnError()
         {
             var file = new ReliableFile(new FileStatus(4, 12345), FM.IceLink.CRC32c.Compute);
 
             Assert.Equal((false, 3), (file.AppendToFile(new byte[] { 1, 2, 3 }, "bob").AllBytesReceived, 3));
-            var tooLong = file.AppendToFile(new byte[] { 4, 5 }, "bob");
-            Assert.Equal((false, 3), (tooLong.AllBytesReceived, tooLong.ReceivedBytes));
             var last = file.AppendToFile(new byte[] { 4 }, "bob");
             Assert.Equal((true, false, 4), (last.AllBytesReceived, last.ChecksumValidated, last.ReceivedBytes));
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, file.FileBytes);
+            var tooLong = file.AppendToFile(new byte[] { 5 }, "bob");
+            Assert.Equal((true, false, 5, "Error: File size mismatch."), (tooLong.AllBytesReceived, tooLong.ChecksumValidated, tooLong.ReceivedBytes, tooLong.Error));
         }
     }
 }

@@ -51,6 +51,13 @@ namespace RemoteController.Tests
             alice.StopSignalling(e => error = e);
             Assert.Null(error);
             Assert.False(alice.IsConnected);
+
+            // An owner stops the signalling, then disposes of it.
+            var signalling = new Signalling(mUrl);
+            signalling.Start(e => error = e, new User { Username = "bob", DisplayName = "bob" });
+            signalling.Stop(e => error = e);
+            signalling.Dispose();
+            Assert.Null(error);
         }
 
         [Fact]
@@ -81,8 +88,7 @@ namespace RemoteController.Tests
 
             var carol = SignIn(mUrl, "carol");
             carol.StopSignalling(e => { });
-            // Presence channels pass the name on in its JSON form.
-            Assert.Equal(new[] { ("alice", true), ("\"carol\"", true), ("\"carol\"", false) }, inbox.Presence);
+            Assert.Equal(new[] { ("alice", true), ("carol", true), ("carol", false) }, inbox.Presence);
 
             ChatMessage arrived = null;
             bob.NewMessageArrived += (sender, message) => arrived = message;

@@ -90,7 +90,11 @@ namespace obdaro.xamarin.shared
 
 				// stream/buffer will auto-close after done reading, so just return the buffer
 				byte[] buffer = new byte[openedStream.Length];
-				int readCount = openedStream.Read(buffer, 0, buffer.Length);
+				int readCount = 0, read;
+				while (readCount < buffer.Length && (read = openedStream.Read(buffer, readCount, buffer.Length - readCount)) > 0)
+				{
+					readCount += read;
+				}
 
 				_logger.Info(() => string.Format("reads {0} bytes", readCount));
 

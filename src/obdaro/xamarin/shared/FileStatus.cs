@@ -87,7 +87,9 @@ namespace obdaro.xamarin.shared
 				}
 				else if (key.Equals("Error:"))
 				{
-					error = value;
+					// The error is the last field and its text may hold semicolons.
+					error = stringRepresentation.Substring(stringRepresentation.IndexOf("Error: ") + "Error: ".Length);
+					break;
 				}
 				else if (key.Equals("TotalBytes:"))
 				{

@@ -17,8 +17,8 @@ namespace obdaro.xamarin.shared
 			if (receivedBytes + receivedChunkSize <= FileBytes.Length)
 			{
 				Buffer.BlockCopy(fileChunk, 0, FileBytes, receivedBytes, receivedChunkSize);
-				receivedBytes += receivedChunkSize;
 			}
+			receivedBytes += receivedChunkSize;
 			// If all of the bytes have not been received and stored,
 			// return the status of the transmission.
 			FileStatus status;

@@ -30,8 +30,8 @@ namespace obdaro.xamarin.shared
             this.mWebSyncServerUrl = websyncServerUrl;
         }
         /// <summary>
-        /// The callback receives null only after the user record is bound; a failed connect passes
-        /// the error text, while a failed bind is only logged and the callback is never called.
+        /// The callback receives null only after the user record is bound; a failed connect or bind
+        /// passes the error text.
         /// </summary>
         public void Start(Action<string> callback, User user)
         {
@@ -54,6 +54,7 @@ namespace obdaro.xamarin.shared
                             string logMessage = string.Format("Could not bind to record, Retry={0}, {1}",
                                be.Retry, be.Exception.Message);
                             _logger.Error(logMessage);
+                            callback.Invoke(logMessage);
                         }
                     });
                 },
@@ -78,7 +79,7 @@ namespace obdaro.xamarin.shared
 
         /// <summary>
         /// The field is cleared right after Disconnect is issued, before it completes, so any later
-        /// call that uses the client fails until Start runs again.
+        /// call that uses the client, other than Dispose, fails until Start runs again.
         /// </summary>
         public void Stop(Action<string> callback)
         {
@@ -397,14 +398,14 @@ namespace obdaro.xamarin.shared
                                                                        //online is for when a new connection is signalled
                                                                        if (e.Channel.IndexOf("/online/") > -1)
                                                                    {
-                                                                       // On presence channels the payload is passed on as
-                                                                       // the username, in its raw JSON form.
-                                                                       updateusercallback.Invoke(e.DataJson, true);
+                                                                       // On presence channels the payload is the username
+                                                                       // as a JSON string.
+                                                                       updateusercallback.Invoke(FM.Serializer.DeserializeString(e.DataJson), true);
                                                                    }
                                                                        //offline is for when a connection is severed
                                                                        else if (e.Channel.IndexOf("/offline/") > -1)
                                                                    {
-                                                                       updateusercallback.Invoke(e.DataJson, false);
+                                                                       updateusercallback.Invoke(FM.Serializer.DeserializeString(e.DataJson), false);
                                                                    }
                                                                    else if (e.Channel.IndexOf($"/session/") > -1)
                                                                    {
@@ -432,11 +433,11 @@ namespace obdaro.xamarin.shared
                                                        );
         }
         /// <summary>
-        /// Throws if Stop has already cleared the client.
+        /// Does nothing if Stop has already cleared the client.
         /// </summary>
         public void Dispose()
         {
-            this.mWebSyncClient.Disconnect();
+            this.mWebSyncClient?.Disconnect();
         }
     }
 }
