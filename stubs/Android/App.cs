@@ -31,6 +31,10 @@ namespace Android.App
         {
         }
 
+        protected internal virtual void OnDestroy()
+        {
+        }
+
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
         }

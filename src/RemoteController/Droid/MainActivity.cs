@@ -25,6 +25,8 @@ namespace RemoteController.Droid
     [Activity(Label = "示範遙控器", Icon = "@drawable/icon", Theme = "@style/AppTheme", MainLauncher = false, ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
+        private System.Timers.Timer mElapsedTimer;
+
         protected override void OnCreate(Bundle bundle)
         {
             // Layout resources must be set before base.OnCreate.
@@ -71,17 +73,23 @@ namespace RemoteController.Droid
 
             HockeyApp.Android.CrashManager.Register(this, "HOCKEYAPP_APP_ID");
 
-            var elapsedTimer = new System.Timers.Timer
+            mElapsedTimer = new System.Timers.Timer
             {
                 Interval = 1000
             };
-            elapsedTimer.Elapsed += Timer_Elapsed;
-            elapsedTimer.Start();
+            mElapsedTimer.Elapsed += Timer_Elapsed;
+            mElapsedTimer.Start();
 
             FM.IceLink.WebRTC.DefaultProviders.AndroidContext = this;
 
             Xamarin.Forms.Forms.Init(this, bundle);
             LoadApplication(new App());
+        }
+
+        protected override void OnDestroy()
+        {
+            mElapsedTimer.Dispose();
+            base.OnDestroy();
         }
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] global::Android.Content.PM.Permission[] grantResults)
