@@ -55,7 +55,7 @@ namespace obdaro.xamarin.shared
         /// -1 marks "no packet seen yet" for loss detection.
         /// </summary>
         private const int PACKET_SEQUENCE_INIT_NUMBER = -1;
-        private int _lastSequenceNumber = (int)PACKET_SEQUENCE_INIT_NUMBER;
+        private int _lastSequenceNumber = PACKET_SEQUENCE_INIT_NUMBER;
         /// <summary>
         /// Remote streams are keyed by peer name. They are filled on video link-up and cleared in
         /// StopConference.
@@ -693,11 +693,9 @@ namespace obdaro.xamarin.shared
                 var logName = $"Receiver.ReceiveFileStream.OnLinkReceiveSCTP[{arg.ChannelIndex}]";
                 _logger.Debug(()=> $"{logName}{SId(si)}: LinkId={arg.Link.Conference.Id}, PeerId={arg.PeerId}, payloadSize={arg.Message.Payload.Length}");
 
-                // Channel 0 carries FileStatus text and channel 1 carries file bytes. These
-                // literals must match the sender in BuildSenderSCTPStreamConference, which sends
-                // the status on index 0 and the chunks on index 1, and also the
-                // SCTP_STATUS_CHANNEL_INDEX and SCTP_DATA_CHANNEL_INDEX constants.
-                if (arg.ChannelIndex == 0)
+                // The status channel carries FileStatus text and the data channel carries file
+                // bytes, on the same indexes that BuildSenderSCTPStreamConference sends them on.
+                if (arg.ChannelIndex == SCTP_STATUS_CHANNEL_INDEX)
                 {
                     var payloadStr = Encoding.UTF8.GetString(arg.Message.Payload);
                     _logger.Debug(()=> logName + SId(si) + ": LinkId=" + arg.Link.Conference.Id + ", PeerId=" + arg.PeerId + ", payload=" + payloadStr);
@@ -711,7 +709,7 @@ namespace obdaro.xamarin.shared
                         reliableFiles[arg.PeerId] = new ReliableFile(fileStatus, FM.IceLink.CRC32c.Compute);
                     }
                 }
-                else if (arg.ChannelIndex == 1)
+                else if (arg.ChannelIndex == SCTP_DATA_CHANNEL_INDEX)
                 {
                     // Data from a peer that has sent no initiation is ignored and gets no receiver
                     // report. The status message must reach this side before the first chunk.
@@ -745,7 +743,7 @@ namespace obdaro.xamarin.shared
                         }
 
                         //notify sender, notify sender that a chunk is received.
-                        SendSCTP(logName, si, arg.Conference, receiveFileStream, 0, "recevierReport", Encoding.UTF8.GetBytes(retMsg.ToString()), null, null, null, null, arg.PeerId); // The receiver has to send the sctp message to the sender instead of all members, because other members does not know the inner channel index in this SessionTicket.
+                        SendSCTP(logName, si, arg.Conference, receiveFileStream, SCTP_STATUS_CHANNEL_INDEX, "recevierReport", Encoding.UTF8.GetBytes(retMsg.ToString()), null, null, null, null, arg.PeerId); // The receiver has to send the sctp message to the sender instead of all members, because other members does not know the inner channel index in this SessionTicket.
                     }
                     else
                     {
@@ -905,10 +903,10 @@ namespace obdaro.xamarin.shared
                 // The chunks are sent only from this success callback, so the receiver has created
                 // its ReliableFile before any data arrives on channel 1. If the status send fails,
                 // no data is sent at all.
-                SendSCTP(logName, si, this.Conference, statusStream, 0, "first_file_status", Encoding.UTF8.GetBytes(fileStatusMsg), (string msg) =>
+                SendSCTP(logName, si, this.Conference, statusStream, SCTP_STATUS_CHANNEL_INDEX, "first_file_status", Encoding.UTF8.GetBytes(fileStatusMsg), (string msg) =>
                  {
                      this.Log(si.Id, logName + " send file status is successful.");
-                     SendFileBinaryData(logName, si, conference, dataStream,1, payload, links, peerNames, fileTransferCompleteDic, completeCallback, errorCallback, duringOperationCallback);
+                     SendFileBinaryData(logName, si, conference, dataStream, SCTP_DATA_CHANNEL_INDEX, payload, links, peerNames, fileTransferCompleteDic, completeCallback, errorCallback, duringOperationCallback);
                  }, () =>
                   {
                       sendingWatch.Stop();
@@ -993,9 +991,8 @@ namespace obdaro.xamarin.shared
                             }
                         }
                     }
-                    // The 5 ms sleep paces the loop. It applies both after each send and while
-                    // waiting for completion.
-                    Thread.Sleep(5);
+                    // IntervalBetweenChunks paces the loop after each send.
+                    Thread.Sleep(IntervalBetweenChunks);
 
                 }
             }
@@ -1651,7 +1648,7 @@ namespace obdaro.xamarin.shared
                     }
                 }
 
-                Thread.Sleep(5);
+                Thread.Sleep(IntervalBetweenChunks);
             }
 
             // The "All bytes sent" line is logged only for peers that have not yet confirmed
