@@ -9,6 +9,7 @@ using System.Threading;
 using obdaro.Protocol;
 using obdaro.xamarin.Messaging;
 using obdaro.xamarin.WebRTC;
+using FM.IceLink.WebRTC;
 using NLog;
 using RemoteController.Droid;
 using Xamarin.Android.Conference.WebRTC.Opus;
@@ -178,7 +179,7 @@ namespace obdaro.xamarin.shared
             // that size is still sent.
             if (dataBytes.Length > 3145728)
             {
-                var error = $"{"SendFileMessage"} can not send file exceeding {3145728}";
+                var error = $"{nameof(SendFileMessage)} can not send file exceeding 3145728";
                 _logger.Error(() => error);
                 errorCallback?.Invoke(error);
                 return;
@@ -188,7 +189,7 @@ namespace obdaro.xamarin.shared
             // No success callback is passed, so the caller learns only of failures.
             this.Signalling?.SendBinaryMessage(recipient, dataBytes, null, errorCallback);
             sw.Stop();
-            _logger.Info(() => $"{"SendFileMessage"}: Sent file message to {recipient}, file={filePathName}, size={dataBytes.Length}, elapsed={sw.ElapsedMilliseconds}");
+            _logger.Info(() => $"{nameof(SendFileMessage)}: Sent file message to {recipient}, file={filePathName}, size={dataBytes.Length}, elapsed={sw.ElapsedMilliseconds}");
         }
 
         public void Send(string message)
@@ -1013,7 +1014,7 @@ namespace obdaro.xamarin.shared
         /// </summary>
         private void SendSCTP(string sender, SessionTicket si, FM.IceLink.Conference conference, FM.IceLink.Stream sendingStream, int channelIndex, string payloadName, byte[] payload, Action<string> successCallback=null, Action completeCallback=null, Action<string> errorCallback=null, Action<string> duringSendingCallback=null, string peerId="")
         {
-            var loggerName = $"{sender}:{"SendSCTP"}[{channelIndex}]";
+            var loggerName = $"{sender}:{nameof(SendSCTP)}[{channelIndex}]";
             var sample = new FM.IceLink.SendSCTPArgs(sendingStream, channelIndex, new FM.IceLink.SCTPMessage(payload))
             {
                 OnSuccess = (sctpArg) =>
@@ -1151,30 +1152,30 @@ namespace obdaro.xamarin.shared
             }
 
             Stopwatch sendingWatch = Stopwatch.StartNew();
-            this.Log(si.Id, $"{"OnSCTPStreamFileTransferConferenceSend"} before transfer, filesize={payload.Length}");
+            this.Log(si.Id, $"{nameof(OnSCTPStreamFileTransferConferenceSend)} before transfer, filesize={payload.Length}");
             this.Conference.SendSCTP(new FM.IceLink.SendSCTPArgs(sctpStream, 0, new FM.IceLink.SCTPMessage(payload))
             {
                 OnSuccess = (sctpArg) =>
                 {
                     sendingWatch.Stop();
-                    var logmsg = $"{"OnSCTPStreamFileTransferConferenceSend"}: SendSCTP OnSuccess, {si.FileName}={payload.Length} bytes is sent, elapsed={sendingWatch.ElapsedMilliseconds}.";
+                    var logmsg = $"{nameof(OnSCTPStreamFileTransferConferenceSend)}: SendSCTP OnSuccess, {si.FileName}={payload.Length} bytes is sent, elapsed={sendingWatch.ElapsedMilliseconds}.";
                     this.Log(si.Id, logmsg);
                     duringSendingCallback?.Invoke(logmsg);
                 },
                 OnFailure = (sctpArg) =>
                 {
-                    this.Log(si.Id, $"{"OnSCTPStreamFileTransferConferenceSend"}: SendSCTP OnFailure");
+                    this.Log(si.Id, $"{nameof(OnSCTPStreamFileTransferConferenceSend)}: SendSCTP OnFailure");
                     errorCallback?.Invoke("Conference.SendSCTP sent failed.");
                 },
                 OnComplete = (sctpArg) =>
                 {
                     sendingWatch.Stop();
-                    this.Log(si.Id, $"{"OnSCTPStreamFileTransferConferenceSend"}: SendSCTP OnComplete, Notify upper level to close conference.");
+                    this.Log(si.Id, $"{nameof(OnSCTPStreamFileTransferConferenceSend)}: SendSCTP OnComplete, Notify upper level to close conference.");
                     operationCompletedCallback?.Invoke();
                 }
             });
 
-            var messafge = $"{"OnSCTPStreamFileTransferConferenceSend"} STARTS file transfer={si.FileName}";
+            var messafge = $"{nameof(OnSCTPStreamFileTransferConferenceSend)} STARTS file transfer={si.FileName}";
             this.Log(si.Id, messafge);
             duringSendingCallback?.Invoke(messafge);
         }
@@ -1602,7 +1603,7 @@ namespace obdaro.xamarin.shared
 
             var fileStatusMsg = fileStatus.ToString();
             //Send file info.
-            if (!FM.IceLink.WebRTC.ConferenceExtensions.SendReliableString(this.Conference, reliableFileStatusChannel, fileStatusMsg))
+            if (!this.Conference.SendReliableString(reliableFileStatusChannel, fileStatusMsg))
             {
                 var message = string.Format("{0} sending {1} failed.", SId(st), fileStatus.ToString());
                 _logger.Error(()=> message);
@@ -1629,7 +1630,7 @@ namespace obdaro.xamarin.shared
                 }
 
                 Buffer.BlockCopy(payload, start, chunk, 0, len);
-                FM.IceLink.WebRTC.ConferenceExtensions.SendReliableBytes(this.Conference, reliableFileDataChannel, chunk);
+                this.Conference.SendReliableBytes(reliableFileDataChannel, chunk);
                 start += len;
 
                 for (int i = 0; i < links.Length; i++)
@@ -1716,7 +1717,7 @@ namespace obdaro.xamarin.shared
                 }
 
                 // The status goes back only to the peer that sent this chunk, not to every member.
-                FM.IceLink.WebRTC.ConferenceExtensions.SendReliableString(arg.Conference, reliableFileStatusChannel, fileStatus.ToString(),arg.PeerId );
+                arg.Conference.SendReliableString(reliableFileStatusChannel, fileStatus.ToString(), arg.PeerId);
             }
             else
             {
