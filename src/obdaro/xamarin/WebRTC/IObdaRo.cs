@@ -31,7 +31,7 @@ namespace obdaro.xamarin.WebRTC
 		void SendSessionMessage(SessionTicket si, Action<string> successCallback, Action<string> errorCallback);
 
 		void StartLocalMedia(object videoContainer, Action<string> callback);
-		void StartLocalMedia(object videoContainer, SessionTicket sessionTicket, bool doesProvideVideo, bool doesProvideAudio, bool doesProvidelocalScreenCapature, Action successCallback, Action<string> errorCallback);
+		void StartLocalMedia(object videoContainer, SessionTicket sessionTicket, bool doesProvideVideo, bool doesProvideAudio, bool doesProvideLocalScreenCapture, Action successCallback, Action<string> errorCallback);
 		void StopLocalMedia(Action<string> callback);
 		void PauseLocalMedia();
 		void ResumeLocalMedia();

@@ -15,18 +15,18 @@ namespace obdaro.xamarin.shared
         {
             if (e == null) return false;
 
-            FM.WebSync.Record peerClosedSettingsRecord = null;
+            FM.WebSync.Record isServerRecord = null;
             var peerClient = e?.GetPeerClient();
             // A peer with no client, no bound records or no "isServer" record is not treated as a
             // headless server.
-            var boundSucceed = peerClient?.BoundRecords?.TryGetValue("isServer", out peerClosedSettingsRecord) ?? false;
+            var boundSucceed = peerClient?.BoundRecords?.TryGetValue("isServer", out isServerRecord) ?? false;
             if (!boundSucceed)
             {
                 return false;
             }
             // Only the exact raw JSON text "true" counts; a quoted string or different casing
             // gives false.
-            return string.Equals(peerClosedSettingsRecord.ValueJson, "true");
+            return string.Equals(isServerRecord.ValueJson, "true");
         }
         public static string GenerateLinkArgsMessage(FM.IceLink.BaseLinkArgs e)
         {

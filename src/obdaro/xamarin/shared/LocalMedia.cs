@@ -28,11 +28,11 @@ namespace obdaro.xamarin.shared
         /// <summary>
         /// Screen capture takes priority over the camera setting when choosing the video source.
         /// </summary>
-        public LocalMedia(bool doesProvideLocalVideo = false, bool doesProvideLocalAudio = false, bool doesProvidelocalScreenCapature = false)
+        public LocalMedia(bool doesProvideLocalVideo = false, bool doesProvideLocalAudio = false, bool doesProvideLocalScreenCapture = false)
         {
             Video = doesProvideLocalVideo;
             Audio = doesProvideLocalAudio;
-            LocalScreenCapture = doesProvidelocalScreenCapature;
+            LocalScreenCapture = doesProvideLocalScreenCapture;
         }
         /// <summary>
         /// The container must be an XF.AbsoluteLayout for camera preview and an Android View for
@@ -142,7 +142,7 @@ namespace obdaro.xamarin.shared
         /// <summary>
         /// Throws if the stream has no video or audio capture provider.
         /// </summary>
-        public void LogLocalMediaSteramDetail()
+        public void LogLocalMediaStreamDetail()
         {
             if (this.LocalMediaStream == null) return;
             var lms = this.LocalMediaStream;

@@ -50,7 +50,7 @@ namespace obdaro.xamarin.shared
         private FM.IceLink.Conference Conference;
         private FM.IceLink.WebRTC.DataChannelInfo DataChannelInfo;
 
-        #region Video QuanlityControl
+        #region Video QualityControl
 
         /// <summary>
         /// -1 marks "no packet seen yet" for loss detection.
@@ -238,9 +238,9 @@ namespace obdaro.xamarin.shared
         /// <summary>
         /// for Sipvideo and SipPhone
         /// </summary>
-        public void StartLocalMedia(object videoContainer, SessionTicket sessionTicket, bool doesProvideVideo, bool doesProvideAudio, bool doesProvidelocalScreenCapature, Action successCallback, Action<string> errorCallback)
+        public void StartLocalMedia(object videoContainer, SessionTicket sessionTicket, bool doesProvideVideo, bool doesProvideAudio, bool doesProvideLocalScreenCapture, Action successCallback, Action<string> errorCallback)
         {
-            this.LocalMedia = new LocalMedia(doesProvideVideo, doesProvideAudio, doesProvidelocalScreenCapature);
+            this.LocalMedia = new LocalMedia(doesProvideVideo, doesProvideAudio, doesProvideLocalScreenCapture);
             this.LocalMedia.Start(videoContainer, () =>
             {
                 var defaultDevice = sessionTicket.DefaultLocalVideoDevice;
@@ -604,7 +604,7 @@ namespace obdaro.xamarin.shared
 
                 _logger.Info(()=> peerName + "'s video stream is UP.");
 
-                this.LocalMedia?.LogLocalMediaSteramDetail();
+                this.LocalMedia?.LogLocalMediaStreamDetail();
                 _logger.Debug(()=> $"Remote Video Width={e.Link.GetRemoteVideoWidth()}, Height={e.Link.GetRemoteVideoHeight()}");
 
                 var remoteStream = e.Link.GetRemoteStream();
@@ -656,7 +656,7 @@ namespace obdaro.xamarin.shared
             }
             else if (si.Direction == SessionDirection.INCOMING)
             {
-                this.Conference = this.BuildRecevierSCTPStreamConference(si, duringOperationCallback, fileReceivedCallback);
+                this.Conference = this.BuildReceiverSCTPStreamConference(si, duringOperationCallback, fileReceivedCallback);
             }
             else
             {
@@ -684,7 +684,7 @@ namespace obdaro.xamarin.shared
         /// channel 1, and a report is sent back after every chunk. Partial files are kept per peer
         /// id.
         /// </summary>
-        private FM.IceLink.Conference BuildRecevierSCTPStreamConference(SessionTicket si, Action<string> duringReceivingCallback, Action<string> fileReceivedCallback)
+        private FM.IceLink.Conference BuildReceiverSCTPStreamConference(SessionTicket si, Action<string> duringReceivingCallback, Action<string> fileReceivedCallback)
         {
             Dictionary<string, ReliableFile> reliableFiles = new Dictionary<string, ReliableFile>();
             // Create file data channel
@@ -738,9 +738,9 @@ namespace obdaro.xamarin.shared
                         }
                         else
                         {
-                            var duringRecevingLog = $"{logName}{SId(si)} Received from {IceLinkUtil.GetPeerName(arg)}: {retMsg.ReceivedBytes} bytes/{reliableFiles[arg.PeerId].FileBytes.Length} bytes.";
-                            _logger.Debug(()=> duringRecevingLog);
-                            duringReceivingCallback?.Invoke(duringRecevingLog);
+                            var duringReceivingLog = $"{logName}{SId(si)} Received from {IceLinkUtil.GetPeerName(arg)}: {retMsg.ReceivedBytes} bytes/{reliableFiles[arg.PeerId].FileBytes.Length} bytes.";
+                            _logger.Debug(()=> duringReceivingLog);
+                            duringReceivingCallback?.Invoke(duringReceivingLog);
                         }
 
                         //notify sender, notify sender that a chunk is received.
@@ -889,8 +889,8 @@ namespace obdaro.xamarin.shared
                 var peerNames = new string[links.Length];
                 for (var i = 0; i < links.Length; i++)
                 {
-                    var pearName = (Dictionary<string, FM.WebSync.Record>)links[i].PeerState;
-                    peerNames[i] = IceLinkUtil.GetPeerName(pearName);
+                    var peerState = (Dictionary<string, FM.WebSync.Record>)links[i].PeerState;
+                    peerNames[i] = IceLinkUtil.GetPeerName(peerState);
                     // Every peer linked at this moment is seeded as not complete. Peers that link
                     // later are not in the snapshot, and no progress is reported for them.
                     fileTransferCompleteDic[links[i].PeerId] = false;
@@ -1074,7 +1074,7 @@ namespace obdaro.xamarin.shared
             var dataStream = FM.IceLink.Stream.CreateSctpStream();
             dataStream.OnLinkReceiveSCTP += (e) =>
             {
-                this.OnSCTPSteramFileTrasferConferenceReceive(e, si, duringOperationCallback, fileReceivedCallback, receiveSw);
+                this.OnSCTPStreamFileTransferConferenceReceive(e, si, duringOperationCallback, fileReceivedCallback, receiveSw);
             };
 
             // Create data channel conference
@@ -1175,26 +1175,26 @@ namespace obdaro.xamarin.shared
                 }
             });
 
-            var messafge = $"{nameof(OnSCTPStreamFileTransferConferenceSend)} STARTS file transfer={si.FileName}";
-            this.Log(si.Id, messafge);
-            duringSendingCallback?.Invoke(messafge);
+            var message = $"{nameof(OnSCTPStreamFileTransferConferenceSend)} STARTS file transfer={si.FileName}";
+            this.Log(si.Id, message);
+            duringSendingCallback?.Invoke(message);
         }
 
-        private void OnSCTPSteramFileTrasferConferenceReceive(FM.IceLink.StreamLinkReceiveSCTPArgs e, SessionTicket si,
-            Action<string> duringReceivingCallback = null, Action<string> fileReceiveCallback = null, Stopwatch recevingSw = null)
+        private void OnSCTPStreamFileTransferConferenceReceive(FM.IceLink.StreamLinkReceiveSCTPArgs e, SessionTicket si,
+            Action<string> duringReceivingCallback = null, Action<string> fileReceiveCallback = null, Stopwatch receivingSw = null)
         {
-            this.Log(si.Id, "OnSCTPSteramFileTrasferConferenceReceive OnReceive, LinkId=" + e.Link.Conference.Id + ", PeerId=" + e.PeerId);
+            this.Log(si.Id, nameof(OnSCTPStreamFileTransferConferenceReceive) + " OnReceive, LinkId=" + e.Link.Conference.Id + ", PeerId=" + e.PeerId);
 
             // Each SCTP message received here is written to its own new file. The logged received
             // and total lengths are the same payload length.
             var savePath = this.StoreReceivedFile(si, e.Message.Payload);
 
-            recevingSw.Stop();
-            var duringRecevingLog = $"Received from {IceLinkUtil.GetPeerName(e)}: {e.Message.Payload.Length} bytes/{e.Message.Payload.Length} bytes, elapsed={recevingSw.ElapsedMilliseconds}";
-            this.Log(si.Id, duringRecevingLog);
+            receivingSw.Stop();
+            var duringReceivingLog = $"Received from {IceLinkUtil.GetPeerName(e)}: {e.Message.Payload.Length} bytes/{e.Message.Payload.Length} bytes, elapsed={receivingSw.ElapsedMilliseconds}";
+            this.Log(si.Id, duringReceivingLog);
             if (duringReceivingCallback != null)
             {
-                duringReceivingCallback(duringRecevingLog);
+                duringReceivingCallback(duringReceivingLog);
             }
 
             if (fileReceiveCallback != null)
@@ -1214,11 +1214,11 @@ namespace obdaro.xamarin.shared
         {
             if (si.Direction == SessionDirection.OUTGOING)
             {
-                this.Conference = this.BuilderSenderReliableDataChannelConference(si, completeCallback, errorCallback, duringOperationCallback, fileReceivedCallback);
+                this.Conference = this.BuildSenderReliableDataChannelConference(si, completeCallback, errorCallback, duringOperationCallback, fileReceivedCallback);
             }
             else if (si.Direction == SessionDirection.INCOMING)
             {
-                this.Conference = this.BuilderReceiverReliableDataChannelConference(si, duringOperationCallback, fileReceivedCallback);
+                this.Conference = this.BuildReceiverReliableDataChannelConference(si, duringOperationCallback, fileReceivedCallback);
             }
             else
             {
@@ -1243,7 +1243,7 @@ namespace obdaro.xamarin.shared
         /// The sender sends the file status and then the chunks on link-up. Completion is counted
         /// per peer from the reports received on the status channel.
         /// </summary>
-        private FM.IceLink.Conference BuilderSenderReliableDataChannelConference(SessionTicket si, Action completeCallback = null, Action<string> errorCallback = null,
+        private FM.IceLink.Conference BuildSenderReliableDataChannelConference(SessionTicket si, Action completeCallback = null, Action<string> errorCallback = null,
             Action<SessionTicket, int, int> duringOperationCallback = null, Action<string> fileReceivedCallback = null)
         {
             if (!File.Exists(si.FileName))
@@ -1347,7 +1347,7 @@ namespace obdaro.xamarin.shared
         /// The receiver creates a ReliableFile on initiation, appends chunks from the data channel
         /// and acknowledges each one over the status channel.
         /// </summary>
-        private FM.IceLink.Conference BuilderReceiverReliableDataChannelConference(SessionTicket si,
+        private FM.IceLink.Conference BuildReceiverReliableDataChannelConference(SessionTicket si,
             Action<SessionTicket, int, int> duringReceivingCallback, Action<string> fileReceivedCallback)
         {
             Dictionary<string, ReliableFile> reliableFiles = new Dictionary<string, ReliableFile>();
@@ -1544,12 +1544,12 @@ namespace obdaro.xamarin.shared
         }
 
         private FM.IceLink.WebRTC.ReliableDataChannel CreateReliableFileDataChannel(SessionTicket si, Dictionary<string, ReliableFile> reliableFiles, FM.IceLink.WebRTC.ReliableDataChannel reliableFileStatusChannel,
-            Action<SessionTicket, int, int> duringReceivingCallback, Action<string> aFileReceivedCallback)
+            Action<SessionTicket, int, int> duringReceivingCallback, Action<string> fileReceivedCallback)
         {
             var reliableFileDataChannel = new FM.IceLink.WebRTC.ReliableDataChannel(false, "reliable_data_channel");
             reliableFileDataChannel.OnReceive = (e) =>
             {
-                this.ReceiverFileDataChannelOnReceive(e, si, reliableFiles, reliableFileStatusChannel, duringReceivingCallback, aFileReceivedCallback);
+                this.ReceiverFileDataChannelOnReceive(e, si, reliableFiles, reliableFileStatusChannel, duringReceivingCallback, fileReceivedCallback);
             };
 
             return reliableFileDataChannel;
@@ -1593,8 +1593,8 @@ namespace obdaro.xamarin.shared
             var peerNames = new string[links.Length];
             for (int i = 0; i < links.Length; i++)
             {
-                var pearName = (Dictionary<string, FM.WebSync.Record>)links[i].PeerState;
-                peerNames[i] = IceLinkUtil.GetPeerName(pearName);
+                var peerState = (Dictionary<string, FM.WebSync.Record>)links[i].PeerState;
+                peerNames[i] = IceLinkUtil.GetPeerName(peerState);
                 fileTransferComplete[links[i].PeerId] = false;
             }
 
@@ -1711,8 +1711,8 @@ namespace obdaro.xamarin.shared
                 }
                 else
                 {
-                    var duringRecevingLog = $"{SId(si)} Received from {IceLinkUtil.GetPeerName(arg)}: {fileStatus.ReceivedBytes} bytes/{fileLen} bytes.";
-                    _logger.Debug(()=> duringRecevingLog);
+                    var duringReceivingLog = $"{SId(si)} Received from {IceLinkUtil.GetPeerName(arg)}: {fileStatus.ReceivedBytes} bytes/{fileLen} bytes.";
+                    _logger.Debug(()=> duringReceivingLog);
                     duringReceivingCallback?.Invoke(si, fileStatus.ReceivedBytes, fileLen);// Progress report
                 }
 

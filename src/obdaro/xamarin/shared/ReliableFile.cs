@@ -9,7 +9,7 @@ namespace obdaro.xamarin.shared
 		public byte[] FileBytes { get; set; }
 		private int receivedBytes;
 
-		public long AdvertizedCRC32c { get; set; }
+		public long AdvertisedCRC32c { get; set; }
 
 		public FileStatus AppendToFile(byte[] fileChunk, string peerName)
 		{
@@ -32,7 +32,7 @@ namespace obdaro.xamarin.shared
 			else if (receivedBytes == FileBytes.Length)
 			{
 				long actualCRC32c = computeCRC32c(FileBytes);
-				if (AdvertizedCRC32c == actualCRC32c)
+				if (AdvertisedCRC32c == actualCRC32c)
 				{
 					status = new FileStatus(true, true, receivedBytes);
 				}
@@ -53,7 +53,7 @@ namespace obdaro.xamarin.shared
 			this.FileBytes = new byte[status.TotalAdvertisedBytes];
 
 			this.receivedBytes = 0;
-			this.AdvertizedCRC32c = status.AdvertisedCRC32c;
+			this.AdvertisedCRC32c = status.AdvertisedCRC32c;
 			this.computeCRC32c = computeFunc;
 		}
 	}

@@ -348,17 +348,17 @@ namespace obdaro.xamarin.shared
                                                                OnSuccess = delegate (FM.WebSync.SubscribeSuccessArgs e)
                                                                {
                                                                        //this subscription is going to receive the metadata for initial communications
-                                                                       var iSt = JsonConvert.DeserializeObject<InitialState>(e.MetaJson);
+                                                                       var initialState = JsonConvert.DeserializeObject<InitialState>(e.MetaJson);
                                                                    // Each friend's presence is reported before any chat
                                                                    // windows are opened.
-                                                                   for (int i = 0; i < iSt.Friends.Count; i++)
+                                                                   for (int i = 0; i < initialState.Friends.Count; i++)
                                                                    {
-                                                                       User f = iSt.Friends[i];
+                                                                       User f = initialState.Friends[i];
                                                                        updateusercallback.Invoke(f.Username, f.IsOnline);
                                                                    }
-                                                                   for (int i = 0; i < iSt.ActiveChats.Count(); i++)
+                                                                   for (int i = 0; i < initialState.ActiveChats.Count(); i++)
                                                                    {
-                                                                       Chat c = iSt.ActiveChats.ToArray()[i];
+                                                                       Chat c = initialState.ActiveChats.ToArray()[i];
                                                                        string target = null;
                                                                        // The chat target is the first participant who is
                                                                        // not this user; it stays null if every participant
@@ -416,7 +416,6 @@ namespace obdaro.xamarin.shared
                                                                        if (!e.IsBinary)
                                                                        {
                                                                            ChatMessage im = JsonConvert.DeserializeObject<ChatMessage>(e.DataJson);
-                                                                           string source = im.Speaker;
                                                                            string recipient = username;
                                                                            logMessagecallback.Invoke(im.Speaker, recipient, im.Text, im.TimeStamp, true);
                                                                        }
