@@ -42,11 +42,6 @@ namespace Android.Views
         /// </summary>
         public bool IsDirty { get; private set; }
 
-        public Display Display
-        {
-            get { return new Display(Resources.DisplayMetrics); }
-        }
-
         public View RootView
         {
             get
@@ -253,18 +248,6 @@ namespace Android.Views
             mX += deltaX;
             mY += deltaY;
         }
-    }
-
-    public class Display : Java.Lang.Object
-    {
-        public Display(DisplayMetrics metrics)
-        {
-            Width = metrics.WidthPixels;
-            Height = metrics.HeightPixels;
-        }
-
-        public int Width { get; private set; }
-        public int Height { get; private set; }
     }
 
     [Flags]

@@ -178,16 +178,13 @@ namespace RemoteController.Droid
                     // is not affected.
                     mLineTrack = new List<Point>();
 
-                    Point pos1 = CorrectTrackPos(pos);
-                    mLineTrack.Add(pos1);
+                    mLineTrack.Add(CorrectTrackPos(pos));
                     break;
                 case MotionEventActions.Move:
-                    Point pos2 = CorrectTrackPos(pos);
-                    mLineTrack.Add(pos2);
+                    mLineTrack.Add(CorrectTrackPos(pos));
                     break;
                 case MotionEventActions.Up:
-                    Point pos3 = CorrectTrackPos(pos);
-                    mLineTrack.Add(pos3);
+                    mLineTrack.Add(CorrectTrackPos(pos));
                     // LineTrack copies the points, so clearing mLineTrack afterward leaves the
                     // saved stroke intact.
                     mLineTrackList.Add(new LineTrack(mCurrentLineColor, mPenWidth, mLineTrack));
@@ -238,9 +235,7 @@ namespace RemoteController.Droid
 
                 mWidth = width;
 
-                Point[] tmp = track.ToArray();
-                mTrackPoints = new Point[tmp.Length];
-                Array.Copy(tmp, mTrackPoints, tmp.Length);
+                mTrackPoints = track.ToArray();
             }
         }
     }

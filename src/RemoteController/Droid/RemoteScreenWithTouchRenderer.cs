@@ -17,13 +17,10 @@ namespace RemoteController.Droid
         /// </summary>
         public override bool DispatchTouchEvent(MotionEvent e)
         {
-            int h = Display.Height;
-            int w = Display.Width;
-
             // Coordinates are raw page pixels, not scaled by density or made relative to any
             // image.
-            float x = (float)e.GetX();
-            float y = (float)e.GetY();
+            float x = e.GetX();
+            float y = e.GetY();
 
             switch (e.Action)
             {
